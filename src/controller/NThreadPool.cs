@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using log4net;
 using com.branovik.agent.framework.serverproxy;
-using com.branovik.agent.factory;
 using com.branovik.agent.framework;
 using com.branovik.agent.framework.rpc;
 using com.branovik.agent.framework.util;

@@ -853,9 +853,7 @@ namespace com.branovik.agent.controller
 			string strBuf = "";
 			try
 			{
-				// The null check is on taskHandler, but remoteTaskHandler is the one dereferenced.
-				// A null remoteTaskHandler throws, and the catch then returns "".
-				if (SharedObjects.instance.taskHandler != null)
+				if (SharedObjects.instance.remoteTaskHandler != null)
 				{
 					var taskDetails = SharedObjects.instance.remoteTaskHandler.GetNextExecutionTime();
 					foreach(string taskId in taskDetails.Keys)

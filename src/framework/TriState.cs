@@ -1,0 +1,9 @@
+namespace System
+{
+    public enum TriState
+    {
+        UnknownState,
+        TrueState,
+        FalseState
+    }
+}
