@@ -4,6 +4,7 @@ using com.branovik.agent.AVDefenderMaintenance;
 using com.branovik.agent.controller;
 using com.branovik.agent.framework;
 using com.branovik.agent.framework.rpc;
+using com.branovik.agent.framework.serverproxy;
 using com.branovik.agent.MaxBackupManagerMaintenance;
 using com.branovik.agent.Reboot;
 using Xunit;
@@ -87,6 +88,17 @@ namespace tests
             Assert.Equal("", monitor.GetScanTaskResponses("seventy"));
             Assert.Equal("TaskID: 73\r\nData: action result\r\n\r\n", monitor.GetNonScanTaskResponses(" 73 "));
             Assert.Equal("", monitor.GetNonScanTaskResponses("x"));
+        }
+
+        [Fact]
+        public void PendingJobsAreListedWhenOnlyTheRemoteTaskHandlerExists()
+        {
+            var remoteTasks = new RemoteTaskHandler();
+            remoteTasks.Update(new[] { new[] { new T_KeyValuePair { Key = "TaskID", Value = "9" }, new T_KeyValuePair { Key = "ScanInterval", Value = "60" } } });
+            SharedObjects.instance.taskHandler = null;
+            SharedObjects.instance.remoteTaskHandler = remoteTasks;
+
+            Assert.StartsWith("TaskId: 9, NextScanTime: ", monitor.GetPendingJobsInQScheduler());
         }
     }
 }
