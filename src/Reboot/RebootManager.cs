@@ -20,8 +20,7 @@ namespace com.branovik.agent.Reboot
             get { return instance; }
         }
 
-        public List<string> PendingRebootsList { get; private set; } = new List<string>(
-            ApplianceConfig.Instance.PendingReboots.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
+        public List<string> PendingRebootsList { get; private set; } = new List<string>();
 
         public void SetReboot(string rebootType)
         {

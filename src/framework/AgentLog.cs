@@ -4,14 +4,13 @@ using log4net;
 namespace com.branovik.agent.framework
 {
     /// <summary>
-    /// Wraps a log4net logger. Trace output goes to the agent-wide "GlobalTrace" logger unless other
-    /// loggers are handed in.
+    /// Wraps a log4net logger. Trace output goes to the agent-wide "GlobalTrace" logger unless another
+    /// logger is handed in.
     /// </summary>
     public class AgentLog
     {
         private ILog log;
         private ILog globalTraceLog;
-        private ILog traceLog;
 
         public AgentLog(ILog log) : this(log, null, null)
         {
@@ -20,8 +19,7 @@ namespace com.branovik.agent.framework
         public AgentLog(ILog log, ILog globalTraceLog, ILog traceLog)
         {
             this.log = log;
-            this.globalTraceLog = globalTraceLog ?? LogManager.GetLogger("GlobalTrace");
-            this.traceLog = traceLog ?? this.globalTraceLog;
+            this.globalTraceLog = globalTraceLog ?? traceLog ?? LogManager.GetLogger("GlobalTrace");
         }
 
         public bool IsDebugEnabled { get { return log.IsDebugEnabled; } }
@@ -38,7 +36,7 @@ namespace com.branovik.agent.framework
         public void Error(object message) { log.Error(message); }
         public void Error(object message, Exception exception) { log.Error(message, exception); }
         public void ErrorFormat(string format, params object[] args) { log.ErrorFormat(format, args); }
-        public void TraceFormat(string format, params object[] args) { traceLog.InfoFormat(format, args); }
+        public void TraceFormat(string format, params object[] args) { globalTraceLog.InfoFormat(format, args); }
         public void GlobalTrace(string message) { globalTraceLog.Info(message); }
         public void GlobalTraceFormat(string format, params object[] args) { globalTraceLog.InfoFormat(format, args); }
     }

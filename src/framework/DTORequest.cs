@@ -7,7 +7,6 @@ namespace com.branovik.agent.framework
     /// <summary>
     /// A task as the server sent it: its settings, keyed by name.
     /// </summary>
-    [Serializable]
     public class DTORequest
     {
         private Hashtable settings;

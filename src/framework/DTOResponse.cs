@@ -1,11 +1,8 @@
-using System;
-
 namespace com.branovik.agent.framework
 {
     /// <summary>
     /// A result waiting to be sent to the server, with the id of the task it belongs to.
     /// </summary>
-    [Serializable]
     public class DTOResponse
     {
         private object data;

@@ -1,8 +1,5 @@
-using System;
-
 namespace com.branovik.agent.framework.serverproxy
 {
-    [Serializable]
     public class T_KeyValuePair
     {
         public string Key { get; set; }
