@@ -78,10 +78,13 @@ namespace tests
         public void BackupManagerPropertiesSwitchTheBackupService()
         {
             string values = ConfigFile.PathOf("AgentConfigValues.txt");
+            File.Delete(values);
             IntegratedBackupConfig.Instance.Enabled = TriState.UnknownState;
-            Check(ApplianceIDLine(), "BackupManager," + ++signature + ",Enabled");
+            IntegratedBackupConfig.Instance.Frozen = TriState.FalseState;
+            Check(ApplianceIDLine(), "BackupManager," + ++signature + ",Enabled,Frozen");
             Assert.Equal(TriState.TrueState, IntegratedBackupConfig.Instance.Enabled);
             Assert.Contains("BackupManager=true", File.ReadAllLines(values));
+            Assert.Contains("BackupManagerFrozen=true", File.ReadAllLines(values));
 
             Check(ApplianceIDLine(), "BackupManager," + signature + ",other,disabled");
             Assert.Equal(TriState.FalseState, IntegratedBackupConfig.Instance.Enabled);

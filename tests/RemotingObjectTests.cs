@@ -5,6 +5,7 @@ using com.branovik.agent.controller;
 using com.branovik.agent.framework;
 using com.branovik.agent.framework.rpc;
 using com.branovik.agent.framework.serverproxy;
+using com.branovik.agent.IntegratedBackupMaintenance;
 using com.branovik.agent.MaxBackupManagerMaintenance;
 using com.branovik.agent.Reboot;
 using Xunit;
@@ -30,9 +31,22 @@ namespace tests
         {
             MaxBackupManagerConfig.Instance.Enabled = TriState.FalseState;
 
+            MaxBackupManagerConfig.Instance.AttemptedCountForInstall = 2;
+
             monitor.EnableMaxBackupManagerRequests();
 
             Assert.Equal(TriState.TrueState, MaxBackupManagerConfig.Load().Enabled);
+            Assert.Equal("Cleared MAX Backup Install Takeover Attempts.", monitor.ClearMaxBackupInstallTakeoverAttemptsImpl());
+            Assert.Equal(0, MaxBackupManagerConfig.Load().AttemptedCountForInstall);
+        }
+
+        [Fact]
+        public void D2DBackupCommandIsSavedToItsConfigFile()
+        {
+            IntegratedBackupConfig.Instance.MaxAttemptsForInstall = 0;
+
+            Assert.Equal("D2D Backup Manager max install attempts was set to 5", monitor.SetD2DBackupManagerInstallAttempts(5));
+            Assert.Equal(5, IntegratedBackupConfig.Load().MaxAttemptsForInstall);
         }
 
         [Fact]

@@ -7,5 +7,6 @@ namespace com.branovik.agent.IntegratedBackupMaintenance
     {
         public TriState Enabled { get; set; }
         public TriState Frozen { get; set; }
+        public int MaxAttemptsForInstall { get; set; }
     }
 }

@@ -517,8 +517,8 @@ namespace com.branovik.agent.controller
 
         /// <summary>
         /// Only the first BackupManager entry with a non-empty property list decides the enabled
-        /// state, and the scan stops there. An entry whose property list is empty but not null is
-        /// passed to the frozen-state check instead.
+        /// state, then its properties go to the frozen-state check, and the scan stops there. An
+        /// entry whose property list is empty but not null is passed to the frozen-state check only.
         /// </summary>
         private void CheckIfServicesShouldBeEnabledOrDisabled(IEnumerable<T_CheckConfig> checkConfigData)
         {
@@ -619,6 +619,8 @@ namespace com.branovik.agent.controller
                                             @" CheckIfServicesShouldBeDisabled() missing Backup Manager entry - TConfig values: {0}",
                                             T_CheckConfig_ToString(checkConfigData));
                             }
+
+                            EvaluateBackupManagerProperties(configItem.Properties);
 
                             // break out of checking of T_CheckConfig loop..  
                             break;

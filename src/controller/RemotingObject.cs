@@ -514,8 +514,7 @@ namespace com.branovik.agent.controller
 		{
 			try
 			{
-				// installCounter is never stored. Only a Save of the current config happens, and
-				// the returned text just echoes the argument.
+				com.branovik.agent.IntegratedBackupMaintenance.IntegratedBackupConfig.Instance.MaxAttemptsForInstall = installCounter;
 				com.branovik.agent.IntegratedBackupMaintenance.IntegratedBackupConfig.Instance.Save();
 				return "D2D Backup Manager max install attempts was set to " + installCounter;
 			}
@@ -708,8 +707,7 @@ namespace com.branovik.agent.controller
 				com.branovik.agent.MaxBackupManagerMaintenance.MaxBackupManagerConfig.Instance.AttemptedCountForInstall = 0;
 				com.branovik.agent.MaxBackupManagerMaintenance.MaxBackupManagerConfig.Instance.Save();
 
-				// The returned text says "Upgrade" although this clears the install counter.
-				return "Cleared MAX Backup Upgrade Attempts.";
+				return "Cleared MAX Backup Install Takeover Attempts.";
 			}
 			catch (System.Exception exc)
 			{
