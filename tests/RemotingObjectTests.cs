@@ -30,7 +30,6 @@ namespace tests
         public void MaxBackupCommandIsSavedToItsConfigFile()
         {
             MaxBackupManagerConfig.Instance.Enabled = TriState.FalseState;
-
             MaxBackupManagerConfig.Instance.AttemptedCountForInstall = 2;
 
             monitor.EnableMaxBackupManagerRequests();
