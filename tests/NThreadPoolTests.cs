@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Threading;
 using com.branovik.agent.controller;
 using com.branovik.agent.framework;
 using com.branovik.agent.framework.rpc;
@@ -60,6 +62,41 @@ namespace tests
             Assert.Empty(pool.GetBusyThreadTable());
             Assert.Contains("Stopped: True", busy.getObjectInfo());
             Assert.Contains("Stopped: True", idle.getObjectInfo());
+        }
+
+        [Fact]
+        public void CloseStopsEveryBusyThreadWhileOthersFinish()
+        {
+            ApplianceConfig.Instance.MaxThreads = 20000;
+            for (int round = 0; round < 5; round++)
+            {
+                StatusMachine.Instance.Status = AgentStatus.RUNNING;
+                var pool = new NThreadPool(5, "ScanTaskThreadPool");
+                var workers = new List<NWorkerThread>();
+                for (int i = 0; i < 20000; i++)
+                {
+                    workers.Add(pool.getWorkerThread(i.ToString()));
+                }
+                StatusMachine.Instance.Status = AgentStatus.STOP;
+                var start = new Barrier(2);
+                var finisher = new Thread(() =>
+                {
+                    start.SignalAndWait();
+                    for (int i = 0; i < 20000; i += 2)
+                    {
+                        pool.workCompleteNotification(workers[i]);
+                    }
+                });
+                finisher.Start();
+                start.SignalAndWait();
+
+                pool.Close();
+                finisher.Join();
+                for (int i = 1; i < 20000; i += 2)
+                {
+                    Assert.Contains("Stopped: True", workers[i].getObjectInfo());
+                }
+            }
         }
     }
 }

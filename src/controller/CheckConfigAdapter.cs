@@ -473,18 +473,21 @@ namespace com.branovik.agent.controller
                     
                     // A type is reported only when its signature differs from the last value seen.
                     // The stored value is updated before the event fires.
-                    if (knownCheckConfigValues.ContainsKey(kvp.Key))
+                    lock (knownCheckConfigValues)
                     {
-                        if (knownCheckConfigValues[kvp.Key] != kvp.Value)
+                        if (knownCheckConfigValues.ContainsKey(kvp.Key))
+                        {
+                            if (knownCheckConfigValues[kvp.Key] != kvp.Value)
+                            {
+                                knownCheckConfigValues[kvp.Key] = kvp.Value;
+                                newConfigTypes.Add(kvp.Key);
+                            }
+                        }
+                        else
                         {
                             knownCheckConfigValues[kvp.Key] = kvp.Value;
                             newConfigTypes.Add(kvp.Key);
                         }
-                    }
-                    else
-                    {
-                        knownCheckConfigValues[kvp.Key] = kvp.Value;
-                        newConfigTypes.Add(kvp.Key);
                     }
                 }
 
@@ -751,7 +754,7 @@ namespace com.branovik.agent.controller
         TriggeredThreadUsingDelegates workerThread;
         /// <summary>
         /// Holds the last signature reported for each type. Only the worker thread updates it,
-        /// while GetConfigTypeSignatures reads it.
+        /// while GetConfigTypeSignatures reads it; both lock it.
         /// </summary>
         Dictionary<ConfigType, long> knownCheckConfigValues = new Dictionary<ConfigType, long>();
         /// <summary>
@@ -761,9 +764,12 @@ namespace com.branovik.agent.controller
         {
             StringWriter strWriter = new StringWriter();
 
-            foreach (var kvp in knownCheckConfigValues)
+            lock (knownCheckConfigValues)
             {
-                strWriter.WriteLine("{0} = {1}", kvp.Key, kvp.Value);
+                foreach (var kvp in knownCheckConfigValues)
+                {
+                    strWriter.WriteLine("{0} = {1}", kvp.Key, kvp.Value);
+                }
             }
 
             return strWriter.ToString();

@@ -36,6 +36,7 @@ namespace com.branovik.agent.controller
 
 		private ArrayList list = new ArrayList(); // hold list of tasks running in processes.
 		private ArrayList listAM = new ArrayList(); // hold list of AM tasks running in processes.
+		private ArrayList monitoredExecutionIDs = new ArrayList(); // hold RemoteExecutionIDs already handed to a monitor.
 		private static string MESSAGE_NO_EXIT_STATUS = "Process has exited but the exit status was not available.";
 		private static string AM_MESSAGE_NO_EXIT_STATUS = "Policy has exited but the exit status was not available.";
 
@@ -215,11 +216,15 @@ namespace com.branovik.agent.controller
 							// Process is still running
 							logger.InfoFormat("Process {0} is still running for RemoteExecutionID:{1}", processStatusInfo.ProcessID, processStatusInfo.RemoteExecutionID);
 
-							// A running process is handed to a monitor and dropped from the
+							// A running process is handed to a monitor once and dropped from the
 							// in-memory list. Its record stays on disk until ProcessCallback
-							// deletes it.
-							ProcessMonitor monitor = new ProcessMonitor(processStatusInfo.RemoteExecutionID, processStatusInfo.ProcessID, processStatusInfo.Timeout ,logger);
-							monitor.StartMonitoring(new ProcessMonitor.CallbackDelegate(ProcessCallback));
+							// deletes it, so a later pass that rereads it starts no second monitor.
+							if (!monitoredExecutionIDs.Contains(processStatusInfo.RemoteExecutionID))
+							{
+								ProcessMonitor monitor = new ProcessMonitor(processStatusInfo.RemoteExecutionID, processStatusInfo.ProcessID, processStatusInfo.Timeout ,logger);
+								monitor.StartMonitoring(new ProcessMonitor.CallbackDelegate(ProcessCallback));
+								monitoredExecutionIDs.Add(processStatusInfo.RemoteExecutionID);
+							}
 
 							list.Remove(processStatusInfo);                            
 						}

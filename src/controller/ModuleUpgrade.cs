@@ -77,7 +77,7 @@ namespace com.branovik.agent.controller
                                     catch (Exception copyEx)
                                     {
                                         logger.ErrorFormat("Failed to copy  {0}->{1} with error:{2}", localPath, modulePath, copyEx.Message);
-                                        upgrademodules.Add(module.Filename, module);
+                                        upgrademodules[module.Filename] = module;
                                         logger.InfoFormat("Added {0} to Upgrade Task module list", localPath);
                                         continue;
                                     }

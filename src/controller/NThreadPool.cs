@@ -162,7 +162,7 @@ namespace com.branovik.agent.controller
                     {
                         Logger.Debug("NThreadPool.Close() : Begin");
                     }                    
-                    foreach (NWorkerThread busyThread in busyThreadMap.Values)
+                    foreach (NWorkerThread busyThread in ((Hashtable)busyThreadMap.Clone()).Values)
                     {
                         try
                         {

@@ -219,7 +219,7 @@ namespace com.branovik.agent.controller
 				WorkThreadId = WorkThreadId==null ? "" : WorkThreadId.Trim();
 				if (WorkThreadId.Length==0 || WorkThreadId=="*")
 				{
-					foreach(NWorkerThread thread in ThreadTable.Values)
+					foreach(NWorkerThread thread in ((Hashtable)ThreadTable.Clone()).Values)
 					{
 						strBuf += thread.getObjectInfo() + "\r\n\r\n";
 					}
@@ -279,27 +279,26 @@ namespace com.branovik.agent.controller
 		}
 
 		/// <summary>
-		/// Unlike GetBusyThreadCount, this reads only the first pool that is not null. The remote
-		/// pool is read only when the task pool is null, so its busy threads are not listed while
-		/// the task pool exists.
+		/// Like GetBusyThreadCount, this lists the busy threads of both pools that are not null.
 		/// </summary>
 		public String GetBusyThreads(String WorkThreadId)
 		{
+			string strBuf = "";
 			try
 			{
 				if (SharedObjects.instance.taskThreadPool != null)
 				{
 					Hashtable BusyThreadTable = SharedObjects.instance.taskThreadPool.GetBusyThreadTable();
-					return GetThreads(ref BusyThreadTable, WorkThreadId);
+					strBuf += GetThreads(ref BusyThreadTable, WorkThreadId);
 				}
-				else if (SharedObjects.instance.remoteTaskThreadPool != null)
+				if (SharedObjects.instance.remoteTaskThreadPool != null)
 				{
 					Hashtable BusyThreadTable = SharedObjects.instance.remoteTaskThreadPool.GetBusyThreadTable();
-					return GetThreads(ref BusyThreadTable, WorkThreadId);
+					strBuf += GetThreads(ref BusyThreadTable, WorkThreadId);
 				}
 			}
 			catch {}
-			return "";
+			return strBuf;
 		}
 
 		/// <summary>

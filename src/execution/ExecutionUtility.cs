@@ -294,6 +294,7 @@ namespace com.branovik.agent.execution
                     else
                     {
                         if (Logger.IsErrorEnabled) Logger.ErrorFormat("TaskId : {0}, ExecuteAutomationPolicy is aborted. Error: AM Agent is not present", m_dtoRequest.TaskID);
+                        ErrorMsg = "AM Agent is not present";
                     }
                     if (Logger.IsInfoEnabled) Logger.InfoFormat("TaskId : {0}, ExecuteAutomationPolicy completed", m_dtoRequest.TaskID);
                 }

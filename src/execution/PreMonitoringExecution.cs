@@ -135,7 +135,7 @@ namespace com.branovik.agent.execution
                         }
                     default:
                         {
-                            if (Logger.IsErrorEnabled) Logger.DebugFormat("Invalid type was provided for Pre Monitoring Execution: {0}", m_dtoRequest.SHType);
+                            if (Logger.IsErrorEnabled) Logger.ErrorFormat("Invalid type was provided for Pre Monitoring Execution: {0}", m_dtoRequest.SHType);
                             break;
                         }
                 }

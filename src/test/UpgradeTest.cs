@@ -35,10 +35,9 @@ namespace com.branovik.agent.test
 			UpgradeTestData realData = theData as UpgradeTestData;
 			
 			int tmpValue;
-			// Split on '=' drops empty pieces, so a line counts only with exactly two parts; a
-			// value that itself holds '=' (such as a query string in the URL) yields three parts
-			// and the whole line is ignored.
-			String[] thisLine = line.Split(new char[]{'='}, StringSplitOptions.RemoveEmptyEntries);
+			// Split at the first '=' only, so a value that itself holds '=' (such as a query string
+			// in the URL) is kept whole; a line with an empty key or value is ignored.
+			String[] thisLine = line.Split(new char[]{'='}, 2, StringSplitOptions.RemoveEmptyEntries);
 			if(thisLine.GetLength(0) == 2)
 			{
 				String key = thisLine[0].Trim(), value = thisLine[1].Trim();
