@@ -375,24 +375,13 @@ namespace com.branovik.agent.controller
                 var globalConfigTypes = new Dictionary<ConfigType, long>();
                 foreach (T_CheckConfig configItem in checkConfigData)
                 {
-                    var keyValuePair = new com.branovik.agent.framework.serverproxy.T_KeyValuePair
-                    {
-                        Key = configItem.Configtype,
-                        Value = configItem.Signature
-                    };
-                    var myKeyValuePair = new com.branovik.agent.framework.serverproxy.T_KeyValuePair
-                    {
-                        Key = configItem.Configtype,
-                        Value = configItem.Signature
-                    };
-
-                    logger.DebugFormat(@"DealWithCheckConfigData key=[{0}],value=[{1}]", myKeyValuePair.Key, myKeyValuePair.Value);
+                    logger.DebugFormat(@"DealWithCheckConfigData key=[{0}],value=[{1}]", configItem.Configtype, configItem.Signature);
                     
                     // This entry carries server time rather than a configuration signature, so it
                     // is never tracked or reported.
-                    if (keyValuePair.Key.Equals("ServerTimeInMillis", StringComparison.OrdinalIgnoreCase))
+                    if (configItem.Configtype.Equals("ServerTimeInMillis", StringComparison.OrdinalIgnoreCase))
                     {
-                        if (logger.IsDebugEnabled) logger.DebugFormat("ConfigType received: {0} skipping", keyValuePair.Key);
+                        if (logger.IsDebugEnabled) logger.DebugFormat("ConfigType received: {0} skipping", configItem.Configtype);
                         continue;
                     }
                     else
@@ -402,18 +391,18 @@ namespace com.branovik.agent.controller
                         {
                             // Enum.Parse is case-sensitive here. A name that differs only in case
                             // goes to the on-demand lookup below and is then skipped.
-                            configType = (ConfigType)Enum.Parse(typeof(ConfigType), keyValuePair.Key);
+                            configType = (ConfigType)Enum.Parse(typeof(ConfigType), configItem.Configtype);
                         }
                         catch (Exception)
                         {
                             try
                             {
-                                Utility.OnDemandConfigType onDemand = (Utility.OnDemandConfigType)Enum.Parse(typeof(Utility.OnDemandConfigType), keyValuePair.Key);
+                                Utility.OnDemandConfigType onDemand = (Utility.OnDemandConfigType)Enum.Parse(typeof(Utility.OnDemandConfigType), configItem.Configtype);
                                 if (logger.IsWarnEnabled) logger.WarnFormat(@"Received On-Demand Config Type: {0}", onDemand.ToString());
                             }
                             catch (Exception ex)
                             {
-                                if (logger.IsErrorEnabled) logger.ErrorFormat(@"Unknown ConfigType received: {0}. {1}", keyValuePair.Key, ex);
+                                if (logger.IsErrorEnabled) logger.ErrorFormat(@"Unknown ConfigType received: {0}. {1}", configItem.Configtype, ex);
                             }
                             // On-demand and unknown types are logged and dropped. They never enter
                             // globalConfigTypes.
@@ -425,14 +414,14 @@ namespace com.branovik.agent.controller
                         {
                             // A signature that is not numeric makes long.Parse throw. That aborts
                             // the whole batch through the outer catch.
-                            if (long.Parse(keyValuePair.Value) > globalConfigTypes[configType])
+                            if (long.Parse(configItem.Signature) > globalConfigTypes[configType])
                             {
-                                globalConfigTypes[configType] = long.Parse(keyValuePair.Value);
+                                globalConfigTypes[configType] = long.Parse(configItem.Signature);
                             }
                         }
                         else
                         {
-                            globalConfigTypes.Add(configType, long.Parse(keyValuePair.Value));
+                            globalConfigTypes.Add(configType, long.Parse(configItem.Signature));
                         }
                     }
                 }
@@ -459,10 +448,10 @@ namespace com.branovik.agent.controller
                                 string DeletedMetaFile = Utility.DeleteSISGenericFilesMetaFile();
                                 if (logger.IsInfoEnabled) logger.InfoFormat("GenericFiles Meta file {0} was deleted successfully", DeletedMetaFile);
                             }
-                            catch (Exception e2)
+                            catch (Exception e)
                             {
                                 if (logger.IsWarnEnabled)
-                                    logger.WarnFormat("Failed to delete GenericFiles Meta file from repository:" + e2.Message);
+                                    logger.WarnFormat("Failed to delete GenericFiles Meta file from repository:" + e.Message);
                             }
                         }
                         else
@@ -530,20 +519,14 @@ namespace com.branovik.agent.controller
                 bool foundBMConfigSignature = false;
                 foreach (var configItem in checkConfigData)
                 {
-                    var knownKeyValuePair = new com.branovik.agent.framework.serverproxy.T_KeyValuePair
-                    {
-                        Key = configItem.Configtype,
-                        Value = configItem.Signature
-                    };                    
-                    
                     ConfigType configType;
                     try
                     {
-                        configType = (ConfigType)Enum.Parse(typeof(ConfigType), knownKeyValuePair.Key);
+                        configType = (ConfigType)Enum.Parse(typeof(ConfigType), configItem.Configtype);
                     }
                     catch (Exception ex)
                     {
-                        if (logger.IsErrorEnabled) logger.ErrorFormat("ERROR Unknown ConfigType received: {0}. {1}", knownKeyValuePair.Key, ex);
+                        if (logger.IsErrorEnabled) logger.ErrorFormat("ERROR Unknown ConfigType received: {0}. {1}", configItem.Configtype, ex);
                         continue;
                     }
 
@@ -660,38 +643,38 @@ namespace com.branovik.agent.controller
             summary.AppendLine("");
             try
             {
-                foreach (var configItem1 in checkConfigData)
+                foreach (var configItem in checkConfigData)
                 {
-                    var entry1 = string.Empty;
+                    var entry = string.Empty;
 
-                    if (configItem1.Configtype != null)
+                    if (configItem.Configtype != null)
                     {
-                        entry1 = entry1 + "[configtype: " + configItem1.Configtype + "]";
+                        entry = entry + "[configtype: " + configItem.Configtype + "]";
                     }
 
-                    if (configItem1.Signature != null)
+                    if (configItem.Signature != null)
                     {
-                        entry1 = entry1 + " [signature: " + configItem1.Signature + "]";
+                        entry = entry + " [signature: " + configItem.Signature + "]";
                     }
 
-                    if (configItem1.Properties != null && configItem1.Properties.Length > 0)
+                    if (configItem.Properties != null && configItem.Properties.Length > 0)
                     {
-                        foreach (var prop in configItem1.Properties)
+                        foreach (var prop in configItem.Properties)
                         {
                             if (prop != null)
                             {
-                                entry1 = entry1 + " [property: " + prop + "]";
+                                entry = entry + " [property: " + prop + "]";
                             }
                         }
                     }
 
-                    summary.AppendLine(entry1);
+                    summary.AppendLine(entry);
                 }
             }
-            catch (Exception ex1)
+            catch (Exception ex)
             {
-                summary.AppendLine("Exception Caught in T_CheckConfig_ToString(...): " + ex1.Message);
-                summary.AppendLine(ex1.StackTrace);
+                summary.AppendLine("Exception Caught in T_CheckConfig_ToString(...): " + ex.Message);
+                summary.AppendLine(ex.StackTrace);
             }
             return  summary.ToString();
         }
