@@ -368,9 +368,7 @@ namespace com.branovik.agent.controller
 		{
 			try
 			{
-				// The cast through object only works if ToArray already returns a DTOResponse[] at
-				// runtime. Any other array type throws, and the method then reports 0.
-				com.branovik.agent.framework.DTOResponse[] NonScanTaskResponses = (com.branovik.agent.framework.DTOResponse[])(object)com.branovik.agent.framework.rpc.DataSender.getInstance().getNonScanTaskQueue().ToArray();
+				com.branovik.agent.framework.DTOResponse[] NonScanTaskResponses = com.branovik.agent.framework.rpc.DataSender.getInstance().getNonScanTaskQueue().ToArray();
 				return NonScanTaskResponses.Length;
 			}
 			catch{}
@@ -390,7 +388,7 @@ namespace com.branovik.agent.controller
 				{
 					intTaskId = Int32.Parse(TaskId);
 				}
-				com.branovik.agent.framework.DTOResponse[] NonScanTaskResponses = (com.branovik.agent.framework.DTOResponse[])(object)com.branovik.agent.framework.rpc.DataSender.getInstance().getNonScanTaskQueue().ToArray();
+				com.branovik.agent.framework.DTOResponse[] NonScanTaskResponses = com.branovik.agent.framework.rpc.DataSender.getInstance().getNonScanTaskQueue().ToArray();
 				return GetResponses(NonScanTaskResponses, intTaskId);
 			}
 			catch{}
@@ -441,8 +439,7 @@ namespace com.branovik.agent.controller
 		{
 			try
 			{
-				string message = com.branovik.agent.framework.Communication.APC.ClientSide.ProbeRepositoryContractRemotingAdapter.Instance.GetServerMessage();
-				return message;
+				return com.branovik.agent.framework.Communication.APC.ClientSide.ProbeRepositoryContractRemotingAdapter.Instance.GetServerMessage();
 			}
 			catch(System.Exception exc)
 			{
@@ -819,8 +816,7 @@ namespace com.branovik.agent.controller
 		{
 			try
 			{
-				Int32 strApplianceID = com.branovik.agent.framework.ApplianceConfig.Instance.ApplianceID;
-				return strApplianceID;
+				return com.branovik.agent.framework.ApplianceConfig.Instance.ApplianceID;
 			}
 			catch(System.Exception)
 			{
