@@ -197,10 +197,10 @@ namespace com.branovik.agent.controller
 
 								// In this branch the fixed text goes into the description and the
 								// captured output into the output field, and status is always "0".
-								String status = MESSAGE_NO_EXIT_STATUS;
-								String message = GetMessage(result);
+								String description = MESSAGE_NO_EXIT_STATUS;
+								String output = GetMessage(result);
 
-								ArrayList activityResultData = CreateActivityResultData(processStatusInfo.DeviceURI, processStatusInfo.UserName, "0", status, message, processStatusInfo.StartTime);
+								ArrayList activityResultData = CreateActivityResultData(processStatusInfo.DeviceURI, processStatusInfo.UserName, "0", description, output, processStatusInfo.StartTime);
 
 								SendDeviceResult(GenerateTaskResult(activityResultData, processStatusInfo.RemoteExecutionID), processStatusInfo.RemoteExecutionID);                        
 								ManagementTaskMaintenanceConfig.Instance.DeleteRecord(processStatusInfo.RemoteExecutionID, logger); 
@@ -284,12 +284,12 @@ namespace com.branovik.agent.controller
 					// deleted.
 					if (processStatusInfo.ProcessID == result.GetPid())
 					{
-						String message = GetMessage(result);
-						String status = String.Empty; // Status will get picked up in the results.
+						String output = GetMessage(result);
+						String description = String.Empty; // Status will get picked up in the results.
 
 						// The real exit code decides success or failure in
 						// CreateActivityResultData; only "0" counts as success.
-						ArrayList activityResultData = CreateActivityResultData(processStatusInfo.DeviceURI, processStatusInfo.UserName, result.GetExitCode().ToString(), status, message, processStatusInfo.StartTime);
+						ArrayList activityResultData = CreateActivityResultData(processStatusInfo.DeviceURI, processStatusInfo.UserName, result.GetExitCode().ToString(), description, output, processStatusInfo.StartTime);
 						SendDeviceResult(GenerateTaskResult(activityResultData, processStatusInfo.RemoteExecutionID), processStatusInfo.RemoteExecutionID);
 						ManagementTaskMaintenanceConfig.Instance.DeleteRecord(processStatusInfo.RemoteExecutionID, logger);
 					}
@@ -337,7 +337,7 @@ namespace com.branovik.agent.controller
 		/// on Equals.
 		/// </summary>
 		protected ArrayList CreateActivityResultData(string targetIP, string username, 
-			string statusCode, string description, string output, long IN_startTime)
+			string statusCode, string description, string output, long startTime)
 		{
 			String status;
 			ArrayList activityResultList = new ArrayList();
@@ -366,9 +366,9 @@ namespace com.branovik.agent.controller
 			aResult.Limited_output = output;
 
 
-			// IN_startTime is taken as DateTime ticks (100 ns units from year 1), not
+			// startTime is taken as DateTime ticks (100 ns units from year 1), not
 			// milliseconds. The value is treated as local time before it is converted to UTC.
-			DateTime dt = new DateTime(IN_startTime);
+			DateTime dt = new DateTime(startTime);
 
 			aResult.Start_time = dt.ToUniversalTime();
 			aResult.Finish_time = DateTime.Now.ToUniversalTime();
@@ -392,7 +392,6 @@ namespace com.branovik.agent.controller
 			// An empty list leaves DeviceResults null rather than an empty array.
 			if (activityResultList.Count != 0)
 			{
-				activityResultList.ToArray(typeof (T_ActivityResult));
 				taskResult.DeviceResults = (T_ActivityResult[])activityResultList.ToArray(typeof(T_ActivityResult));
 			}
 

@@ -41,7 +41,7 @@ namespace com.branovik.agent.controller
                     Hashtable versionList = new Hashtable();
                     String localPath;
                     String modulePath;
-                    String onDiskVerFromToDLL = null;
+                    String onDiskVersionString = null;
                     FileIOHelper fio;
                     Version designedVersion;
                     Version onDiskVersion;
@@ -84,16 +84,16 @@ namespace com.branovik.agent.controller
                                 }
                             }
 
-                            onDiskVerFromToDLL = FileIOHelper.FileVersion(modulePath);
-                            if (onDiskVerFromToDLL == null)
+                            onDiskVersionString = FileIOHelper.FileVersion(modulePath);
+                            if (onDiskVersionString == null)
                             {
-                                onDiskVerFromToDLL = "0.0.0.0";
+                                onDiskVersionString = "0.0.0.0";
                             }
 
                             // The Version constructor throws on a malformed module.Version. That
                             // aborts the whole pass into the outer catch, which returns false.
                             designedVersion = new Version(module.Version);
-                            onDiskVersion = new Version(onDiskVerFromToDLL);
+                            onDiskVersion = new Version(onDiskVersionString);
 
                             if (designedVersion > onDiskVersion)
                             {
@@ -120,7 +120,7 @@ namespace com.branovik.agent.controller
                                 }
                             }
 
-                            versionList.Add(module.Filename, onDiskVerFromToDLL);
+                            versionList.Add(module.Filename, onDiskVersionString);
                         }
                     }
 

@@ -206,11 +206,11 @@ namespace com.branovik.agent.execution
         /// This method prepulates activity result based on execution status
         /// </summary>
         /// <param name="activityResult"></param>
-        /// <param name="IN_status"></param>
-        /// <param name="IN_returnCode"></param>
+        /// <param name="status"></param>
+        /// <param name="returnCode"></param>
         /// <param name="errorMessage"></param>
         /// <param name="logger"></param>
-        public void PrepopulateActivityResultStatus(T_ActivityResult activityResult, string IN_status, int IN_returnCode, string errorMessage, IAgentLog logger)
+        public void PrepopulateActivityResultStatus(T_ActivityResult activityResult, string status, int returnCode, string errorMessage, IAgentLog logger)
         {
             try
             {
@@ -222,8 +222,8 @@ namespace com.branovik.agent.execution
                 }
                 // The finish time is recorded in UTC, like the start time.
                 activityResult.Finish_time = DateTime.Now.ToUniversalTime();
-                activityResult.Status = IN_status;
-                activityResult.Return_code = IN_returnCode;
+                activityResult.Status = status;
+                activityResult.Return_code = returnCode;
             }
             catch (Exception ex)
             {
@@ -286,10 +286,10 @@ namespace com.branovik.agent.execution
                     if (AutomationManager.Utilities.IntegrationPointManager.IsAmAgentEndpointPresent())
                     {
                         //all the credentials, if any, have been verified at this stage so any failures from here on will be those of script/connection errors
-                        AutomationManager.ExecuteAutomationPolicy _amaParameters = new AutomationManager.ExecuteAutomationPolicy(Logger);
+                        AutomationManager.ExecuteAutomationPolicy policyExecution = new AutomationManager.ExecuteAutomationPolicy(Logger);
                         // Execute may set ErrorMsg even when it returns true. The caller reads
                         // that as completed with errors.
-                        success = _amaParameters.Execute(remediationParameters, m_dtoRequest.TaskID.ToString(), _parameters, ref ErrorMsg);
+                        success = policyExecution.Execute(remediationParameters, m_dtoRequest.TaskID.ToString(), _parameters, ref ErrorMsg);
                     }
                     else
                     {

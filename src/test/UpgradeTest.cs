@@ -26,8 +26,7 @@ namespace com.branovik.agent.test
         
         public override TestFrameworkData CreateTestData()
 		{
-			UpgradeTestData data = new UpgradeTestData();
-			return data;
+			return new UpgradeTestData();
 		}
 		
 		public override void FillTestData(TestFrameworkData theData, string line)
@@ -96,7 +95,7 @@ namespace com.branovik.agent.test
 			// the request without them.
 			if(realData.upgradeType==1)
 			{
-				dtoParam.Add(Keys.TASK_ID, (Object)0);
+				dtoParam.Add(Keys.TASK_ID, 0);
 				dtoParam.Add(Keys.SERVICE_ID, 200.ToString());
             }	
             else if(realData.upgradeType==2)
